@@ -622,9 +622,9 @@ internal static class Installer
                 throw MagError(name, "내용이 다른 중복 항목이 있습니다.");
             }
             digests[key] = digest;
-            // Index is the byte position of the table row, not the row number; MergeMag adds 8 and
-            // 12 to it to rewrite offset and size.
-            entries.Add(new MagEntry { Key = key, Index = position, Offset = start, Size = length, Digest = digest });
+            // RowPosition is the byte position of the table row, not the row number; MergeMag adds 8
+            // and 12 to it to rewrite offset and size.
+            entries.Add(new MagEntry { Key = key, RowPosition = position, Offset = start, Size = length, Digest = digest });
         }
         List<MagEntry> sorted = new List<MagEntry>(entries);
         sorted.Sort((x, y) => x.Offset.CompareTo(y.Offset));
@@ -895,8 +895,8 @@ internal static class Installer
             {
                 if (positions.ContainsKey(entry.Key))
                 {
-                    Put32(result, entry.Index + 8, positions[entry.Key]);
-                    Put32(result, entry.Index + 12, replacements[entry.Key].Length);
+                    Put32(result, entry.RowPosition + 8, positions[entry.Key]);
+                    Put32(result, entry.RowPosition + 12, replacements[entry.Key].Length);
                 }
             }
         }
@@ -1330,7 +1330,7 @@ internal static class Installer
         /// <summary>
         /// Byte position of the table row, not its ordinal.
         /// </summary>
-        internal int Index;
+        internal int RowPosition;
         /// <summary>
         /// Position of the leading marker; content starts two bytes later.
         /// </summary>

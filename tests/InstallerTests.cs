@@ -157,7 +157,7 @@ public sealed class InstallerTests : IDisposable
     public void ParseMagReadsEntriesAndRejectsEachDamage()
     {
         var entries = ((System.Collections.IEnumerable)Call("ParseMag", Archive(1, 40, 3, 2, 47, 2), "mag/test.dat")).Cast<object>()
-            .Select(entry => string.Join(",", new[] { "Key", "Index", "Offset", "Size" }.Select(field => Field(entry, field))));
+            .Select(entry => string.Join(",", new[] { "Key", "RowPosition", "Offset", "Size" }.Select(field => Field(entry, field))));
         Assert.Equal(new[] { "1,8,40,3", "2,24,47,2" }, entries);
         byte[] header = Archive(1, 40, 3, 2, 47, 2);
         header[1] = 0;
