@@ -146,8 +146,7 @@ internal static class Installer
     /// </summary>
     private static void EnsureClosed(string path)
     {
-        string[] names = new string[] { "wa32", "DravoViaLogin" };
-        foreach (string name in names)
+        foreach (string name in new string[] { "wa32", "DravoViaLogin" })
         {
             foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcessesByName(name))
             {
@@ -1075,7 +1074,7 @@ internal static class Installer
         for (int index = 0; index < Files.Length; index++)
         {
             Spec spec = Files[index];
-            string[] fields = lines[index + 1].Split(new char[] { '\t' });
+            string[] fields = lines[index + 1].Split('\t');
             // Each line must be "name<TAB>hash" in Files order, with the name matching that row.
             if (fields.Length != 2 || fields[0] != spec.Name)
             {
@@ -1133,7 +1132,7 @@ internal static class Installer
             return;
         }
         string backupFolder = Path.Combine(folder, BackupName);
-        string pendingFolder = Path.Combine(folder, ".dravovia-patch-backup-v105-pending-" + Guid.NewGuid().ToString("N"));
+        string pendingFolder = Path.Combine(folder, BackupName + "-pending-" + Guid.NewGuid().ToString("N"));
         CheckPath(backupFolder);
         CheckPath(pendingFolder);
         Directory.CreateDirectory(pendingFolder);
